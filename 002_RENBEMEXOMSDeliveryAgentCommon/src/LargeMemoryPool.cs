@@ -166,7 +166,7 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
 
         public char ToChar(int offset)
         {
-            if (m_Start + offset + 1 > m_Start + Length)
+            if (m_Start + offset + 2 > m_Start + Length)
                 throw new IndexOutOfRangeException(string.Format("Index out of range while converting to Char, m_Start {0} offset {1} Length {2}", m_Start, offset, Length));
             return BitConverter.ToChar(m_Data, m_Start + offset);
         }
