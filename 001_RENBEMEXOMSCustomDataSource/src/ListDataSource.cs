@@ -870,8 +870,7 @@ namespace RENBEMEX.OMS.CustomDataSource
 
         public override double Min(string column)
         {
-            // Starts at 0, so if all values are positive the result is 0.
-            double min = 0.00;
+            double min = double.MaxValue;
 
             IStoreList listCopy;
             if (DataFilterInfo.DataFilter == null)
@@ -894,7 +893,7 @@ namespace RENBEMEX.OMS.CustomDataSource
         public override double Min(string column, string filter, params object[] values)
         {
             IDataFilter df = CustomFilter.GetFilter(ItemType, filter);
-            double min = 0.00;
+            double min = double.MaxValue;
 
             IStoreList listCopy;
             if (DataFilterInfo.DataFilter == null)

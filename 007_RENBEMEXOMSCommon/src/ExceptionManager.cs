@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using RENBEMEX.OMS.DeliveryAgent.Common;
 
 namespace RENBEMEX.OMS.Common
 {

@@ -4,6 +4,109 @@ using System.Threading;
 
 namespace RENBEMEX.OMS.Common
 {
+    #region Store Interfaces
+    /// <summary>
+    /// Marker for items kept in the stores.
+    /// </summary>
+    public interface IStoreItem
+    {
+    }
+
+    /// <summary>
+    /// An item found by key in the array stores; KeyEquals gives 0 for a match.
+    /// </summary>
+    public interface IArrayItem
+    {
+        int KeyEquals(object key);
+    }
+
+    /// <summary>
+    /// An item of SortedDictStore: matched by KeyEquals and ordered by CompareTo.
+    /// </summary>
+    public interface IComparableItem : IArrayItem, IComparable
+    {
+    }
+
+    /// <summary>
+    /// The items of FixedDictStore, matched through Equals.
+    /// </summary>
+    public abstract class ItemKeyComparer
+    {
+    }
+
+    /// <summary>
+    /// The list stores: ListStore and ListLockStore.
+    /// </summary>
+    public interface IStoreList
+    {
+        object this[int index] { get; set; }
+        int Add(object storeItem);
+        int Add(object storeItem, System.Collections.IComparer comparer);
+        int BinarySearch(object value, System.Collections.IComparer comparer);
+        void Clear();
+        bool Contains(object storeItem);
+        void CopyFrom(IStoreList list);
+        void CopyTo(Array array, int index);
+        int Count();
+        object[] GetItemList();
+        object[] GetItemList(int startPosition);
+        int IndexOf(object value);
+        void Insert(int index, object value);
+        void RemoveAt(int index);
+        int Search(object value, System.Collections.IComparer comparer);
+        void Sort(System.Collections.IComparer comparer);
+    }
+
+    /// <summary>
+    /// The keyed stores: DictStore, HashSyncStore, HybridDictSyncStore and ArrayDictStore.
+    /// </summary>
+    public interface IStoreDict
+    {
+        string Name { get; }
+        object[] ItemList { get; }
+        object this[object key] { get; set; }
+        object Get(object key);
+        void Add(object key, object storeItem);
+        object[] GetItemList();
+        int Count();
+        bool Contains(object key);
+        void Remove(object key);
+        void Clear();
+    }
+
+    /// <summary>
+    /// A list kept in sort order: BinarySortedList.
+    /// </summary>
+    public interface ISortedList
+    {
+        string Name { get; }
+        object this[int index] { get; }
+        object Get(int pos);
+        int Add(object storeItem);
+        object[] GetItemList();
+        void OverwriteIndexedRange(System.Collections.ArrayList srcList, int srcStart, int srcCount);
+        int Count();
+        bool Contains(object storeItem);
+        int Remove(object storeItem);
+        void RemoveRange(int start, int count);
+    }
+
+    /// <summary>
+    /// A keyed list kept in sort order: SortedDictStore.
+    /// </summary>
+    public interface ISortedKeyList
+    {
+        int BinarySearch(object value);
+        void Add(object key, object obj);
+        object Get(object key);
+        object[] GetAll(object key);
+        object[] GetItemList();
+        int Count();
+        bool Contains(object key);
+        void Remove(object key);
+    }
+    #endregion Store Interfaces
+
     /// <summary>
     /// Hands out named background threads and keeps each one in a store keyed by its name, so the
     /// threads can be listed and stopped later. Instance is one shared object, but the constructor
@@ -134,7 +237,7 @@ namespace RENBEMEX.OMS.Common
             string[] details = new string[threads.Length];
             for (int i = 0; i < threads.Length; i++)
             {
-                details[i] = "Thread" + i.ToString() + ": " + threads[i].Name + "_" + Enum.GetName(typeof(System.Threading.ThreadState), threads[i].ThreadState);
+                details[i] = "Thread" + i.ToString() + ": " + threads[i].Name + "_" + threads[i].ThreadState.ToString();
             }
             return details;
         }
