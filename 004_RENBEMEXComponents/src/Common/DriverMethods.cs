@@ -10,7 +10,7 @@ namespace RENBEMEX.Components.Common
 	/// <summary>
 	/// Values start at 1. TH_BYTES has no case in Write, so records sent there are dropped.
 	/// </summary>
-	public enum FileType : short { BYTES = 1, TH_BYTES, TH_MSGS, TH_VARIANCE, ERRORS };
+	public enum FileType : short { BYTES = 1, TH_BYTES, TH_MSGS, TH_VARIANCE, ERRORS, EXCEPTION = ERRORS, THROTTLING = TH_MSGS, VULRESULT = TH_VARIANCE };
 
 	public delegate void Connect(object handle);
 	public delegate void Disconnect(object handle);

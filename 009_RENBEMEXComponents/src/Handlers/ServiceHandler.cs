@@ -7,8 +7,6 @@ using RENBEMEX.Utilities;
 using System.Threading;
 using RENBEMEX.Components.Common;
 using RENBEMEX.Components.Drivers;
-using RENBEMEX.Utility;
-using RENBEMEX.Tech.ErrorHandling;
 
 
 
