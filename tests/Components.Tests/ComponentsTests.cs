@@ -184,8 +184,9 @@ namespace Components.Tests
                     pair.Client.Send(Pair.Bytes("flood " + n));
                 int hashCode = (int)Pair.Take(pair.ServerDisconnects);
                 Assert.Contains("ThrottlingExceptionMsgsBfrLogon", Pair.Take(pair.ServerErrors).excp.Message);
-                Assert.True(pair.ServerReceived.Count <= 2);
                 Assert.True(hashCode > 0);
+                Assert.Equal(new[] { "flood 0", "flood 1" }, pair.ServerReceived.Take(2).Select(Pair.Text));
+                Assert.DoesNotContain("flood 2", pair.ServerReceived.Select(Pair.Text));
             }
         }
 
