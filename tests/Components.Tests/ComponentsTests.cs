@@ -210,8 +210,8 @@ namespace Components.Tests
         {
             int port = Pair.FreePort();
             var received = new BlockingCollection<MessageWrapper>();
-            var receiver = new SocketDriver(new ConnectionInfo { ProtocolType = 2, DriverType = 2, Port = port, CompressionType = 1 });
-            var sender = new SocketDriver(new ConnectionInfo { ProtocolType = 2, DriverType = 1, Port = port, CompressionType = 1 });
+            var receiver = new SocketDriver(new ConnectionInfo { ProtocolType = 2, DriverType = 2, IPAddress = "239.1.2.3", Port = port, CompressionType = 1 });
+            var sender = new SocketDriver(new ConnectionInfo { ProtocolType = 2, DriverType = 1, IPAddress = "239.1.2.3", MulticastTimeToLive = 1, Port = port, CompressionType = 1 });
             receiver.onReceive += m => received.Add((MessageWrapper)m);
             Assert.True(receiver.Start());
             Assert.True(sender.Start());
@@ -220,7 +220,7 @@ namespace Components.Tests
                 sender.Send(Pair.Bytes("datagram"));
                 MessageWrapper wrapper = Pair.Take(received);
                 Assert.Equal("datagram", Pair.Text(wrapper));
-                Assert.Equal(IPAddress.Loopback, wrapper.IpEndPoint.Address);
+                Assert.Contains(wrapper.IpEndPoint.Address, Dns.GetHostAddresses(Dns.GetHostName()).Concat(new[] { IPAddress.Loopback }));
             }
             finally
             {

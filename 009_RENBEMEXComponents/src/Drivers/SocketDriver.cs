@@ -339,6 +339,11 @@ namespace RENBEMEX.Components.Drivers
             else
             {
                 m_Udp.UnderlyingSocket.Bind(new IPEndPoint(IPAddress.Any, m_Info.Port));
+                IPAddress group;
+                if (IPAddress.TryParse(m_Info.IPAddress, out group) && group.AddressFamily == AddressFamily.InterNetwork && (group.GetAddressBytes()[0] & 0xF0) == 224)
+                {
+                    m_Udp.JoinMulticastGroup(group);
+                }
                 StartThread(DatagramThread, "Datagram");
             }
         }
