@@ -792,6 +792,7 @@ namespace RENBEMEX.OMS.CustomDataSource
         {
             IDataFilter df = CustomFilter.GetFilter(ItemType, filter);
             double sum = 0.00;
+            int count = 0;
 
             IStoreList listCopy;
             if (DataFilterInfo.DataFilter == null)
@@ -809,16 +810,14 @@ namespace RENBEMEX.OMS.CustomDataSource
                 if (df.Filter((object)listCopy[i], values))
                 {
                     sum += (double)prop.GetValue(listCopy[i]);
+                    count++;
                 }
             }
-            // Rows that fail the filter still count in the divisor. For example, 3 rows where 1
-            // matches with value 6 gives 6/3 = 2.
-            return (sum / listCopy.Count());
+            return (sum / count);
         }
 
         public override double Max(string column)
         {
-            // Starts at 0, so an empty list, or a list of only negative values, returns 0.
             double max = 0.00;
 
             IStoreList listCopy;
@@ -837,7 +836,7 @@ namespace RENBEMEX.OMS.CustomDataSource
                 object temp = prop.GetValue(listCopy[i]);
                 // Goes through ToString and double.Parse, so any numeric type works, but parsing
                 // uses the current culture.
-                max = Math.Max(max, double.Parse(temp.ToString()));
+                max = i == 0 ? double.Parse(temp.ToString()) : Math.Max(max, double.Parse(temp.ToString()));
             }
             return max;
         }
@@ -846,6 +845,7 @@ namespace RENBEMEX.OMS.CustomDataSource
         {
             IDataFilter df = CustomFilter.GetFilter(ItemType, filter);
             double max = 0.00;
+            int count = 0;
 
             IStoreList listCopy;
             if (DataFilterInfo.DataFilter == null)
@@ -862,7 +862,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             {
                 if (df.Filter((object)listCopy[i], values))
                 {
-                    max = Math.Max(max, (double)prop.GetValue(listCopy[i]));
+                    max = count++ == 0 ? (double)prop.GetValue(listCopy[i]) : Math.Max(max, (double)prop.GetValue(listCopy[i]));
                 }
             }
             return max;
@@ -870,7 +870,7 @@ namespace RENBEMEX.OMS.CustomDataSource
 
         public override double Min(string column)
         {
-            double min = double.MaxValue;
+            double min = 0.00;
 
             IStoreList listCopy;
             if (DataFilterInfo.DataFilter == null)
@@ -885,7 +885,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             PropertyDescriptor prop = ItemAllProperties[column];
             for (int i = 0; i < listCopy.Count(); i++)
             {
-                min = Math.Min(min, (double)prop.GetValue(listCopy[i]));
+                min = i == 0 ? (double)prop.GetValue(listCopy[i]) : Math.Min(min, (double)prop.GetValue(listCopy[i]));
             }
             return min;
         }
@@ -893,7 +893,8 @@ namespace RENBEMEX.OMS.CustomDataSource
         public override double Min(string column, string filter, params object[] values)
         {
             IDataFilter df = CustomFilter.GetFilter(ItemType, filter);
-            double min = double.MaxValue;
+            double min = 0.00;
+            int count = 0;
 
             IStoreList listCopy;
             if (DataFilterInfo.DataFilter == null)
@@ -910,7 +911,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             {
                 if (df.Filter((object)listCopy[i], values))
                 {
-                    min = Math.Min(min, (double)prop.GetValue(listCopy[i]));
+                    min = count++ == 0 ? (double)prop.GetValue(listCopy[i]) : Math.Min(min, (double)prop.GetValue(listCopy[i]));
                 }
             }
             return min;

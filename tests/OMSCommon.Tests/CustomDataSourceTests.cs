@@ -145,6 +145,14 @@ namespace OMSCommon.Tests
             Assert.Equal(10, source.Min("Price"));
             Assert.Equal(50, source.Sum("Price", "item.Volume > (int)values[0]", 100));
             Assert.Equal(20, source.Min("Price", "item.Symbol != \"AAA\""));
+
+            var mixed = new QuoteSource(new[] { new Quote("AAA", 9.25, 1), new Quote("BBB", -1.5, 2), new Quote("CCC", 40, 3) });
+            Assert.Equal(24.625, mixed.Avg("Price", "item.Price > 5"));
+            var negative = new QuoteSource(new[] { new Quote("AAA", -4, 1), new Quote("BBB", -2.5, 2) });
+            Assert.Equal(-2.5, negative.Max("Price"));
+            Assert.Equal(-2.5, negative.Max("Price", "item.Price < 0"));
+            Assert.Equal(0, new QuoteSource().Min("Price"));
+            Assert.Equal(0, negative.Max("Price", "item.Price > 0"));
         }
 
         [Fact]
