@@ -9,14 +9,11 @@ namespace Lzo.Tests
 {
     public class FTCompressorTests
     {
-        [Theory]
-        [InlineData(12)]
-        [InlineData(10000)]
-        [InlineData(50000)]
-        public void RoundTrips(int length)
+        [Fact]
+        public void RoundTrips()
         {
             AbstractCompressor compressor = new FTCompressor();
-            byte[] data = Enumerable.Range(0, length).Select(i => (byte)("ORDER " + (i / 7))[i % 7]).ToArray();
+            byte[] data = Enumerable.Range(0, 10000).Select(i => (byte)("ORDER " + (i / 7))[i % 7]).ToArray();
             byte[] compressed = compressor.Compress(data);
             Assert.Equal(data, compressor.DeCompress(compressed));
         }

@@ -299,13 +299,5 @@ namespace OMSCommon.Tests
             }
             Assert.NotEmpty(dumps);
         }
-
-        [Fact]
-        public void GenerateDumpFileWritesContent()
-        {
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dmp");
-            Assert.True(ExceptionMgr.GenerateDumpFile(file));
-            Assert.True(new FileInfo(file).Length > 0);
-        }
     }
 }

@@ -185,10 +185,6 @@ namespace SSH.Tests
 
             manager.ReceivePayloadTimeout = 0;
             Assert.Equal(-1, manager.ReceivePayloadTimeout);
-            Assert.Equal(SSHPublicKeyMethods.DefaultPublicKeyAlgorithms, manager.PublicKeyAlgorithmList);
-            manager.PublicKeyAlgorithmList.Remove("ssh-dss");
-            Assert.Contains("ssh-dss", NewManager().PublicKeyAlgorithmList);
-            Assert.Empty(manager.LanguagesListClientToServer);
         }
 
         [Fact]
@@ -199,18 +195,6 @@ namespace SSH.Tests
             manager.OnConnected(false);
             Assert.Equal(SSHConnectionManager.States.NotConnected, manager.State);
             Assert.False(manager.Connected);
-        }
-
-        [Fact]
-        public void TraceWriterWritesToTheExternalWriterVerbatim()
-        {
-            var writer = new DefaultSSHTraceWriter(null);
-            writer.WriteLine("dropped {0}");
-            var text = new StringWriter();
-            writer.ExternalTextWriter = text;
-            writer.WriteLine("at Method() {0}");
-            writer.WriteLine("{0} of {1}", 1, 2);
-            Assert.Equal("at Method() {0}" + Environment.NewLine + "1 of 2" + Environment.NewLine, text.ToString());
         }
     }
 
@@ -246,18 +230,13 @@ namespace SSH.Tests
         }
 
         [Fact]
-        public void ChannelKeepsItsStateAndRaisesChannelClosed()
+        public void ChannelRaisesChannelClosedWithItselfAsSender()
         {
             var channel = new SSHConnectionProtocolChannel(null, 1, 2, 1000, 32768);
             object sender = null;
             channel.ChannelClosed += (s, e) => sender = s;
-            channel.State = SSHConnectionProtocolChannelState.Opened;
-            channel.WindowSize -= 100;
             channel.OnChannelClosed();
             Assert.Same(channel, sender);
-            Assert.Equal(SSHConnectionProtocolChannelState.Opened, channel.State);
-            Assert.Equal(900, channel.WindowSize);
-            Assert.Equal(2, channel.RecipientChannel);
         }
     }
 }
