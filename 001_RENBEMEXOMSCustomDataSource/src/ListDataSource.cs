@@ -818,7 +818,7 @@ namespace RENBEMEX.OMS.CustomDataSource
 
         public override double Max(string column)
         {
-            double max = 0.00;
+            double max = double.NegativeInfinity;
 
             IStoreList listCopy;
             if (DataFilterInfo.DataFilter == null)
@@ -836,15 +836,15 @@ namespace RENBEMEX.OMS.CustomDataSource
                 object temp = prop.GetValue(listCopy[i]);
                 // Goes through ToString and double.Parse, so any numeric type works, but parsing
                 // uses the current culture.
-                max = i == 0 ? double.Parse(temp.ToString()) : Math.Max(max, double.Parse(temp.ToString()));
+                max = Math.Max(max, double.Parse(temp.ToString()));
             }
-            return max;
+            return listCopy.Count() == 0 ? 0.00 : max;
         }
 
         public override double Max(string column, string filter, params object[] values)
         {
             IDataFilter df = CustomFilter.GetFilter(ItemType, filter);
-            double max = 0.00;
+            double max = double.NegativeInfinity;
             int count = 0;
 
             IStoreList listCopy;
@@ -862,15 +862,16 @@ namespace RENBEMEX.OMS.CustomDataSource
             {
                 if (df.Filter((object)listCopy[i], values))
                 {
-                    max = count++ == 0 ? (double)prop.GetValue(listCopy[i]) : Math.Max(max, (double)prop.GetValue(listCopy[i]));
+                    max = Math.Max(max, (double)prop.GetValue(listCopy[i]));
+                    count++;
                 }
             }
-            return max;
+            return count == 0 ? 0.00 : max;
         }
 
         public override double Min(string column)
         {
-            double min = 0.00;
+            double min = double.PositiveInfinity;
 
             IStoreList listCopy;
             if (DataFilterInfo.DataFilter == null)
@@ -885,15 +886,15 @@ namespace RENBEMEX.OMS.CustomDataSource
             PropertyDescriptor prop = ItemAllProperties[column];
             for (int i = 0; i < listCopy.Count(); i++)
             {
-                min = i == 0 ? (double)prop.GetValue(listCopy[i]) : Math.Min(min, (double)prop.GetValue(listCopy[i]));
+                min = Math.Min(min, (double)prop.GetValue(listCopy[i]));
             }
-            return min;
+            return listCopy.Count() == 0 ? 0.00 : min;
         }
 
         public override double Min(string column, string filter, params object[] values)
         {
             IDataFilter df = CustomFilter.GetFilter(ItemType, filter);
-            double min = 0.00;
+            double min = double.PositiveInfinity;
             int count = 0;
 
             IStoreList listCopy;
@@ -911,10 +912,11 @@ namespace RENBEMEX.OMS.CustomDataSource
             {
                 if (df.Filter((object)listCopy[i], values))
                 {
-                    min = count++ == 0 ? (double)prop.GetValue(listCopy[i]) : Math.Min(min, (double)prop.GetValue(listCopy[i]));
+                    min = Math.Min(min, (double)prop.GetValue(listCopy[i]));
+                    count++;
                 }
             }
-            return min;
+            return count == 0 ? 0.00 : min;
         }
 
         #endregion
