@@ -155,10 +155,11 @@ namespace SSH.Tests
             SshRsaPrivateKeyPayload privateRead = RoundTrip(privateKey, new SshRsaPrivateKeyPayload());
             Assert.Equal(new byte[] { 0x81 }, privateRead.PrivateExponent);
             Assert.Equal(new byte[] { 1, 2, 3 }, privateRead.Padding);
-            byte[] exponent = privateRead.PrivateExponent;
+            byte[][] secrets = { privateRead.PrivateExponent, privateRead.P, privateRead.Q, privateRead.InverseQModP };
             privateRead.Dispose();
             Assert.Null(privateRead.PrivateExponent);
-            Assert.Equal(new byte[] { 0 }, exponent);
+            Assert.Null(privateRead.P);
+            Assert.All(secrets, secret => Assert.Equal(new byte[] { 0 }, secret));
         }
 
         [Fact]

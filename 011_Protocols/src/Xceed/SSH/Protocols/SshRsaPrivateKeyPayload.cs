@@ -31,8 +31,7 @@ namespace Xceed.SSH.Protocols
     #endregion
 
     /// <summary>
-    /// Finalizer path; only the private exponent is wiped, and P, Q and InverseQModP stay in
-    /// memory.
+    /// Finalizer path; wipes the private key parts like Dispose.
     /// </summary>
     ~SshRsaPrivateKeyPayload()
     {
@@ -46,16 +45,23 @@ namespace Xceed.SSH.Protocols
     }
 
     /// <summary>
-    /// Zeroes the exponent before dropping the reference, so a second call is harmless.
+    /// Zeroes the exponent, P, Q and InverseQModP before dropping the references, so a second
+    /// call is harmless.
     /// </summary>
     protected virtual void Dispose( bool explicitDispose )
     {
-      if( this.PrivateExponent != null )
+      foreach( Byte[] secret in new Byte[][] { this.PrivateExponent, this.P, this.Q, this.InverseQModP } )
       {
-        Array.Clear( this.PrivateExponent, 0, this.PrivateExponent.Length );
+        if( secret != null )
+        {
+          Array.Clear( secret, 0, secret.Length );
+        }
       }
 
       this.PrivateExponent = null;
+      this.P = null;
+      this.Q = null;
+      this.InverseQModP = null;
     }
     #region Properties
 
