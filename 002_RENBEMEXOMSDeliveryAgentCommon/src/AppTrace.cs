@@ -102,6 +102,15 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
         }
         void LogQueue_Enqueued(object sender, object data)
         {
+            // Dispose queues this object as a marker, so the listener is closed only after every
+            // message queued before it has been written; later messages are dropped by the queue.
+            if (data == this)
+            {
+                LogQueue.Enqueued -= new AutoQueue.AutoQueueEnqueued(LogQueue_Enqueued);
+                traceListener.Dispose();
+                traceListener = null;
+                return;
+            }
             traceListener.Write(data);
             // Flushing after every entry puts each line in the file at the cost of one flush per
             // message.
@@ -110,10 +119,8 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
 
         public void Dispose()
         {
-            // Flush before Dispose so buffered text reaches the file.
-            traceListener.Flush();
-            traceListener.Dispose();
-            traceListener = null;
+            // The drain thread closes the listener when it reaches this marker.
+            LogQueue.Enqueue(this);
         }
         #endregion
     }

@@ -188,8 +188,9 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
                         object o;
                         using (Lck.Lock())
                         {
+                            // A caller's Dequeue may have taken the item since count was read.
+                            if (m_InQueue.Count == 0) break;
                             o = m_InQueue.Dequeue();
-                           
                         }
                         try
                         {

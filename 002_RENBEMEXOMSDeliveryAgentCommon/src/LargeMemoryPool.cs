@@ -218,8 +218,9 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
         //For copying the tcp object data into item memory
         public int CopyTCPData(ITCPData data)
         {
-            // Length is set before the copy, so it reflects the source length.
-            m_Length = data.Length;            
+            // Length is set before the copy, so it reflects the source length; SetLength refuses
+            // a source longer than Capacity.
+            SetLength(data.Length);
             data.CopyData(Data, Start);            
             return Length;
         }

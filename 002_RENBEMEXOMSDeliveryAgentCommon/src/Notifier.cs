@@ -62,9 +62,10 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
             }
             // The event is raised outside the lock, so a slow handler does not block other threads
             // that are logging.
-            if (Notification != null)
+            NotificationEventHandler notification = Notification;
+            if (notification != null)
             {
-                Notification(null, new NotificationEventArgs(DateTime.Now.ToString(Methods.DateFormat) + " " + _message + Environment.NewLine));
+                notification(null, new NotificationEventArgs(DateTime.Now.ToString(Methods.DateFormat) + " " + _message + Environment.NewLine));
             }
         }
 
@@ -83,9 +84,10 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
                 Logger.WriteLine(_message);
                 ErrorLogger.WriteLine(_message);
             }
-            if (Notification != null)
+            NotificationEventHandler notification = Notification;
+            if (notification != null)
             {
-                Notification(null, new NotificationEventArgs(DateTime.Now.ToString(Methods.DateFormat) + " " + _message + Environment.NewLine));
+                notification(null, new NotificationEventArgs(DateTime.Now.ToString(Methods.DateFormat) + " " + _message + Environment.NewLine));
             }
         }
 
@@ -98,20 +100,21 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
             {
                 ErrorLogger.WriteLine(_message);                
             }
-            if (Notification != null)
+            NotificationEventHandler notification = Notification;
+            if (notification != null)
             {
-                Notification(null, new NotificationEventArgs(DateTime.Now.ToString(Methods.DateFormat) + " " + _message + Environment.NewLine));
+                notification(null, new NotificationEventArgs(DateTime.Now.ToString(Methods.DateFormat) + " " + _message + Environment.NewLine));
             }
         }
 
 
-		/// <summary>
-		/// Writes to the logger without taking obj, unlike the other methods.
-		/// </summary>
 		public static void Notify_NoNewLine(string _message)
 		{
             Console.Write(_message);
-            Logger.Write(_message);
+            lock (obj)
+            {
+                Logger.Write(_message);
+            }
 		}
 
         public static void BroadcastEngineStarted()

@@ -237,10 +237,9 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
         /// <returns></returns>
         public IAppPerformanceCounter GetAppPerformanceCounter(string counter, string instance)
         {
-            // If opening failed, the handle wraps null and DataValue on it throws
-            // NullReferenceException.
+            // If opening failed, null is returned.
             PerformanceCounter performanceCounter = GetPerformanceCounter(counter, instance);
-            return new AppPerformanceCounter(performanceCounter, lockObject);
+            return performanceCounter == null ? null : new AppPerformanceCounter(performanceCounter, lockObject);
         }
 
         /// <summary>
@@ -373,7 +372,7 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
             PerformanceCounterCategory perfromanceCategory = new PerformanceCounterCategory(Category);
             InstanceDataCollectionCollection instancedata = perfromanceCategory.ReadCategory();
 
-            for (int i = 0; i < instancedata.Count; i++)
+            if (instancedata.Count > 0)
             {
                 InstanceDataCollection[] categoryinstance = new InstanceDataCollection[instancedata.Values.Count];
                 instancedata.Values.CopyTo(categoryinstance, 0);

@@ -51,16 +51,16 @@ namespace RENBEMEX.OMS.DeliveryAgent.Common
 
             try
             {
-                // OpenOrCreate does not truncate, so an existing file longer than the new dump
-                // keeps its trailing bytes.
-                fs = new FileStream(fileName, FileMode.OpenOrCreate,FileAccess.ReadWrite);
+                // Create truncates an existing file, so no bytes of an older dump remain.
+                fs = new FileStream(fileName, FileMode.Create,FileAccess.ReadWrite);
                 // Exception, user stream and callback pointers are all zero, so the dump carries
                 // no exception record.
-                MiniDumpWriteDump(Process.GetCurrentProcess().Handle, Process.GetCurrentProcess().Id, fs.Handle,
+                if (!MiniDumpWriteDump(Process.GetCurrentProcess().Handle, Process.GetCurrentProcess().Id, fs.Handle,
                     MINIDUMP_TYPE.MiniDumpWithDataSegs| MINIDUMP_TYPE.MiniDumpWithFullMemory | MINIDUMP_TYPE.MiniDumpWithHandle
                     | MINIDUMP_TYPE.MiniDumpWithIndirectlyReferenced | MINIDUMP_TYPE.MiniDumpWithProcessThreadData | MINIDUMP_TYPE.MiniDumpWithPrivateReadWriteMemory
                     | MINIDUMP_TYPE.MiniDumpWithFullMemoryInfo | MINIDUMP_TYPE.MiniDumpWithThreadInfo,
-                    IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                    IntPtr.Zero, IntPtr.Zero, IntPtr.Zero))
+                    throw new IOException("MiniDumpWriteDump failed for " + fileName);
                 Notifier.NotifyError("Dump File Created successfully with the filename : " + fileName);
             }
             catch (Exception ex)

@@ -65,6 +65,23 @@ namespace DeliveryAgent.Tests
         }
 
         [Fact]
+        public void CallersDequeueDoesNotStopTheDrainThread()
+        {
+            var queue = new AutoQueue("shared", true);
+            var last = new ManualResetEvent(false);
+            queue.Enqueued += (sender, data) => { if ((int)data == -1) last.Set(); };
+            queue.Start();
+            bool enqueuing = true;
+            var taker = new Thread(() => { while (enqueuing) queue.Dequeue(); });
+            taker.Start();
+            for (int i = 0; i < 300000; i++) queue.Enqueue(i);
+            enqueuing = false;
+            taker.Join();
+            queue.Enqueue(-1);
+            Assert.True(last.WaitOne(5000));
+        }
+
+        [Fact]
         public void WithoutSubscriberItemsAreDropped()
         {
             var queue = new AutoQueue("nobody", true);
@@ -102,6 +119,10 @@ namespace DeliveryAgent.Tests
             Assert.Contains("an-error", content);
             Assert.DoesNotContain("too-detailed", content);
             Assert.Matches(new Regex(@"^\d\d-\d\d-\d{4} \d\d:\d\d:\d\d\.\d{3} : an-error"), content);
+
+            trace.Write("last before dispose");
+            trace.Dispose();
+            Assert.Contains("last before dispose", Files.WaitFor(file, "last before dispose"));
         }
 
         [Fact]
@@ -229,6 +250,11 @@ namespace DeliveryAgent.Tests
             Assert.Equal(1000, item.Capacity);
             Assert.Equal(1000, item.Data.Length);
             Assert.Throws<IndexOutOfRangeException>(() => item.SetLength(1001));
+
+            pool.GetMemory(64);
+            ILargeMemoryItem small = pool.GetMemory(64);
+            item.SetLength(100);
+            Assert.Throws<IndexOutOfRangeException>(() => small.CopyTCPData((ITCPData)item));
         }
 
         [Fact]
@@ -332,6 +358,7 @@ namespace DeliveryAgent.Tests
             var logger = new PingLogger(file, 2000, 100);
             logger.Start();
             long header = new FileInfo(file).Length;
+            logger.Add(2, "::1");
             logger.Add(1, "127.0.0.1");
             for (int i = 0; i < 50 && new FileInfo(file).Length == header; i++) Thread.Sleep(100);
             logger.Stop();
@@ -343,8 +370,9 @@ namespace DeliveryAgent.Tests
         public void DumpFileHasContent()
         {
             string file = Files.Temp("process.dmp");
+            File.WriteAllBytes(file, new byte[1 << 20]);
             ProcessDumpGenerator.GenerateDumpFile(file);
-            Assert.True(new FileInfo(file).Length > 0);
+            Assert.InRange(new FileInfo(file).Length, 1, (1 << 20) - 1);
         }
     }
 

@@ -120,7 +120,7 @@ namespace RENBEMEX.OMS.Distributor.Common
         }
 
         /// <summary>
-        /// Runs until the thread is aborted or Send throws. Either way the finally block closes the
+        /// Runs until the thread is aborted or fails. Either way the finally block closes the
         /// log writer.
         /// </summary>
         private void StartPing()
@@ -152,8 +152,16 @@ namespace RENBEMEX.OMS.Distributor.Common
                         // byte count equals this string's length.
                         string sData = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss.fff:") + host.ToString();
                         byte[] buffer = Encoding.ASCII.GetBytes(sData);
-                        reply = p.Send(host.IPAddress, TimeOut, buffer);
-                        writeLog(host, sData, reply);
+                        try
+                        {
+                            reply = p.Send(host.IPAddress, TimeOut, buffer);
+                            writeLog(host, sData, reply);
+                        }
+                        catch (Exception ex) when (!(ex is ThreadAbortException))
+                        {
+                            // A failed send for one host is published and the round goes on.
+                            ExceptionMgr.Publish(ex);
+                        }
                     }                    
                     Thread.Sleep(Ping_Interval);
                 }
@@ -164,6 +172,7 @@ namespace RENBEMEX.OMS.Distributor.Common
             }
             finally
             {
+                p.Dispose();
                 sw.Close();
             }
         }
@@ -184,12 +193,12 @@ namespace RENBEMEX.OMS.Distributor.Common
                     }
                 }
                 hostList.Add(new HostInfo(id, ip));
-            }
-            // Signals only on the change from empty to one host, which is when the ping thread may
-            // be waiting.
-            if (hostList.Count == 1)
-            {
-                PingThreadSignal.Set();
+                // Signals only on the change from empty to one host, which is when the ping thread
+                // may be waiting.
+                if (hostList.Count == 1)
+                {
+                    PingThreadSignal.Set();
+                }
             }
         }
 
@@ -215,7 +224,7 @@ namespace RENBEMEX.OMS.Distributor.Common
             // Statuses other than Success and TimedOut log only the request part of the line.
             if (reply.Status == IPStatus.Success)
             {
-                str_WriteLog += "Reply From " + hostInfo.ToString() + ", bytes=" + reply.Buffer.Length + " TTL=" + reply.Options.Ttl.ToString() + Environment.NewLine;
+                str_WriteLog += "Reply From " + hostInfo.ToString() + ", bytes=" + reply.Buffer.Length + " TTL=" + (reply.Options != null ? reply.Options.Ttl.ToString() : "") + Environment.NewLine;
             }
             else if (reply.Status == IPStatus.TimedOut)
             {
