@@ -24,6 +24,7 @@ namespace RENBEMEX.Utilities
 			set
 			{ 
 				this.compressionType = value; 
+				this.compressor = new Compressor(value).compressor;
 			}
 		}
 

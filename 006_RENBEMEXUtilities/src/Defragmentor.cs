@@ -8,7 +8,7 @@ namespace RENBEMEX.Utilities
 {
 	public class Defragmentor
 	{
-		private static Compressor compressor;
+		private Compressor compressor;
 		private bool isCompressionEnabled = true;
         private byte m_DriverType ;
 		public Defragmentor()
@@ -74,6 +74,8 @@ namespace RENBEMEX.Utilities
                 strMessageLength += "0";
             }
             strMessageLength += Convert.ToString(message.Length);
+            if (strMessageLength.Length > 5)
+                throw new ArgumentException("Message of " + strMessageLength + " bytes exceeds the 5-digit length header", "message");
 
             System.Text.Encoding.ASCII.GetBytes(strMessageLength, 0, strMessageLength.Length, tempMessage, 0);
 
@@ -108,6 +110,8 @@ namespace RENBEMEX.Utilities
                 strMessageLength += "0";
             }
             strMessageLength += Convert.ToString(tempMessage.Length - 5);
+            if (strMessageLength.Length > 5)
+                throw new ArgumentException("Message of " + strMessageLength + " bytes exceeds the 5-digit length header", "message");
             System.Text.Encoding.ASCII.GetBytes(strMessageLength, 0, strMessageLength.Length, tempMessage, 0);
             
             return tempMessage;
@@ -131,6 +135,9 @@ namespace RENBEMEX.Utilities
 				strMessageLength += "0";
 			}
 			strMessageLength += Convert.ToString(tempMessage.Length - 5);
+			// The header has five digits, so a longer body cannot be framed.
+			if (strMessageLength.Length > 5)
+				throw new ArgumentException("Message of " + strMessageLength + " bytes exceeds the 5-digit length header", "message");
 
 			System.Text.Encoding.ASCII.GetBytes(strMessageLength, 0, strMessageLength.Length, tempMessage, 0);
 
@@ -148,6 +155,8 @@ namespace RENBEMEX.Utilities
 				strMessageLength += "0";
 			}
 			strMessageLength += Convert.ToString(message.Length);
+			if (strMessageLength.Length > 5)
+				throw new ArgumentException("Message of " + strMessageLength + " bytes exceeds the 5-digit length header", "message");
 
 			byte[] newMessage = new byte[message.Length + 5];
 
@@ -739,7 +748,8 @@ namespace RENBEMEX.Utilities
 
                 if (compressed[0] != 48)
                 {
-                    return DefragMessageOld(bytData, ref GlobalPendingBytes, ref errorString);
+                    arrRetValue.AddRange(DefragMessageOld(bytData, ref GlobalPendingBytes, ref errorString));
+                    return arrRetValue;
                 }
                 else
                 {

@@ -94,6 +94,15 @@ namespace Utilities.Tests
         }
 
         [Fact]
+        public void EachInstanceKeepsItsCompressionAndTheHeaderLimit()
+        {
+            new Defragmentor(2, 2);
+            byte[] frame = new Defragmentor(1, 2).FragmentClientMessage(new byte[0]);
+            Assert.Equal(frame.Length - 5, int.Parse(Encoding.ASCII.GetString(frame, 0, 5)));
+            Assert.Throws<ArgumentException>(() => new Defragmentor(0, 2).FragmentClientMessage(new byte[100000]));
+        }
+
+        [Fact]
         public void CompressedFramesRoundTrip()
         {
             var defragmentor = new Defragmentor(1, 1);
@@ -115,6 +124,8 @@ namespace Utilities.Tests
 
             Assert.Equal(new[] { "one", "abc", "de" }, Texts(defragmentor.DefragMessage(single.Concat(packed).ToArray(), ref pending, ref error, true)));
             Assert.Equal(new[] { "one" }, Texts(defragmentor.DefragMessage(single, ref pending, ref error)));
+            byte[] plain = defragmentor.FragmentClientMessage(Bytes("xyz"));
+            Assert.Equal(new[] { "abc", "de", "xyz" }, Texts(defragmentor.DefragMessage(packed.Concat(plain).ToArray(), ref pending, ref error)));
         }
 
         [Fact]
