@@ -77,6 +77,8 @@ namespace RENBEMEX.Utilities.Compression
 			retVal = InitializeCompressor(compressionType, out handleDeComp);
 			if(retVal > 0)
 			{
+				// The constructor throws, so the first handle is released here.
+				DeInitializeCompressor(handleComp);
 				GenerateError(retVal, handleDeComp);
 				return;
 			}

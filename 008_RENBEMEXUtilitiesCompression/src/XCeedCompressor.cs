@@ -67,7 +67,9 @@ namespace RENBEMEX.Utilities.Compression
 			// Finalization is suppressed before the native handles are freed, so if that release
 			// throws, the finalizer will not try it again.
 			GC.SuppressFinalize(this);			
-			m_GenericCompressor.Dispose();
+			// Null when the constructor failed, so the finalizer has nothing to release.
+			if(m_GenericCompressor != null)
+				m_GenericCompressor.Dispose();
 		}
 
 		public static void Main()
