@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
@@ -187,6 +188,41 @@ namespace Components.Tests
                 Assert.True(hashCode > 0);
                 Assert.Equal(new[] { "flood 0", "flood 1" }, pair.ServerReceived.Take(2).Select(Pair.Text));
                 Assert.DoesNotContain("flood 2", pair.ServerReceived.Select(Pair.Text));
+            }
+        }
+
+        [Fact]
+        public void KnownUsersLimitStaysWithItsConnection()
+        {
+            ConnectionInfo.HTUsersWithTHLimit = new Hashtable { { "vip", new UserThrottlingLimits { ThresholdPerSecond = 100 } } };
+            ConnectionInfo serverInfo = null;
+            using (var pair = new Pair(i => { if (i.DriverType == 1) serverInfo = i; i.ThrottlingType = 1; i.MaxNoOfMsgsAllowed = 2; }))
+            {
+                pair.Client.Send(Pair.Bytes("hello"));
+                int hashCode = Pair.Take(pair.ServerReceived).hashCode;
+                pair.Server.SetDealerId("vip", hashCode);
+                pair.Client.Send(Pair.Bytes("known"));
+                Pair.Take(pair.ServerReceived);
+                Assert.Equal(2, serverInfo.MaxNoOfMsgsAllowed);
+            }
+        }
+
+        [Fact]
+        public void ThrottlingAfterLoginCountsPerWindow()
+        {
+            ConnectionInfo.HTUsersWithTHLimit = new Hashtable { { "windowed", new UserThrottlingLimits { ThresholdPerSecond = 100, ThresholdPerInterval = 3 } } };
+            using (var pair = new Pair(i => { i.ThrottlingTypeAfterLogin = 1; i.VarianceTimeValue = 1; }))
+            {
+                pair.Client.Send(Pair.Bytes("hello"));
+                int hashCode = Pair.Take(pair.ServerReceived).hashCode;
+                pair.Server.Send(new MessageWrapper { message = Pair.Bytes("welcome"), hashCode = hashCode, notifierCode = (short)Constants.Notifiers.LOGINRESPONSE, userId = "windowed" });
+                Pair.Take(pair.ClientReceived);
+                foreach (string text in new[] { "a", "b", "c", "d" })
+                {
+                    if (text == "c") Thread.Sleep(1200);
+                    pair.Client.Send(Pair.Bytes(text));
+                    Assert.Equal(text, Pair.Text(Pair.Take(pair.ServerReceived)));
+                }
             }
         }
 

@@ -289,10 +289,14 @@ namespace RENBEMEX.Components.Handlers
                     handlerMsgWrapper.messageType = (short)Constants.DataType.EXCEPTION;
                     handlerMsgWrapper.notifierCode = -1;
                     handlerMsgWrapper.hashCode = this._hashCode;
-                    if (this._socket != null)
+                    try
                     {
-                        handlerMsgWrapper.IpEndPoint = (IPEndPoint)this._socket.RemoteEndPoint;
+                        if (this._socket != null)
+                        {
+                            handlerMsgWrapper.IpEndPoint = (IPEndPoint)this._socket.RemoteEndPoint;
+                        }
                     }
+                    catch { }
                     SendForDefrag(handlerMsgWrapper);                    
                 }
                 {
@@ -901,6 +905,8 @@ namespace RENBEMEX.Components.Handlers
                     {
                         DestroySocket(_socket);
                     }
+                    // The send started above, or the teardown, replaces the follow-up below.
+                    return;
                 }
             }
             // On the server, the flag is cleared here and remaining work goes back to the driver's
@@ -921,7 +927,12 @@ namespace RENBEMEX.Components.Handlers
                     BeginSend(this._socket);
                 }
                 else
+                {
                     m_isSendingBytes = false;
+                    // A message enqueued while the flag was still set is sent now.
+                    if (this._outQ.Count > 0)
+                        SendAsync();
+                }
             }
         }
 
@@ -1127,14 +1138,15 @@ namespace RENBEMEX.Components.Handlers
         private bool ThrottlingFrMsgsBfrLogin(ArrayList messages)
         {
             string exception = "";
-            // A user id known before login replaces the shared MaxNoOfMsgsAllowed in _info with
-            // that user's per-second threshold.
+            short maxNoOfMsgsAllowed = this._info.MaxNoOfMsgsAllowed;
+            // A user id known before login replaces, for this connection only, the shared
+            // MaxNoOfMsgsAllowed with that user's per-second threshold.
             if (this._userId != String.Empty)
             {
                 UserThrottlingLimits thresholdLimits = (UserThrottlingLimits)RENBEMEX.Components.Common.ConnectionInfo.HTUsersWithTHLimit[(object)this._userId];
                 if (RENBEMEX.Components.Common.ConnectionInfo.HTUsersWithTHLimit.Contains((object)this._userId))
                 {
-                    this._info.MaxNoOfMsgsAllowed = (short)thresholdLimits.ThresholdPerSecond;
+                    maxNoOfMsgsAllowed = (short)thresholdLimits.ThresholdPerSecond;
                 }
             }
 
@@ -1152,7 +1164,7 @@ namespace RENBEMEX.Components.Handlers
                     if (currentTime < ThresholdTimeCount + 1000)
                     {
                         ThresholdMessageCount = ThresholdMessageCount + 1;
-                        if (ThresholdMessageCount > this._info.MaxNoOfMsgsAllowed)
+                        if (ThresholdMessageCount > maxNoOfMsgsAllowed)
                         {
                             // SameSecondVarianceCount makes a second over the limit count only
                             // once toward VarianceCount, however many messages go past the limit
@@ -1167,7 +1179,7 @@ namespace RENBEMEX.Components.Handlers
                                 // second over-limit second inside the window disconnects.
                                 if (VarianceCount >= this._info.VarianceAllowed)
                                 {
-                                    exception = "ThrottlingExceptionMsgsBfrLogon- ThresholdTimeCount: "+ThresholdTimeCount+" ThresholdMessageCount: "+ThresholdMessageCount+",Threshold Limit for user: "+this._info.MaxNoOfMsgsAllowed+",VarianceTimeCount: "+VarianceTimeCount+",VarianceCount: "+VarianceCount+",SameSecondVarianceCount: "+SameSecondVarianceCount+",NewThresholdTimeCount: "+currentTime+",For SocketId: " + _hashCode.ToString();
+                                    exception = "ThrottlingExceptionMsgsBfrLogon- ThresholdTimeCount: "+ThresholdTimeCount+" ThresholdMessageCount: "+ThresholdMessageCount+",Threshold Limit for user: "+maxNoOfMsgsAllowed+",VarianceTimeCount: "+VarianceTimeCount+",VarianceCount: "+VarianceCount+",SameSecondVarianceCount: "+SameSecondVarianceCount+",NewThresholdTimeCount: "+currentTime+",For SocketId: " + _hashCode.ToString();
                                     if (ErrorEvent != null)
                                     {
                                         Exception driverExc = new Exception(exception);
@@ -1206,9 +1218,9 @@ namespace RENBEMEX.Components.Handlers
                     SameSecondVarianceCount = 0;
                     // ThresholdMessageCount is 1 here, so this only fires when the allowed count
                     // is 0 or less.
-                    if (ThresholdMessageCount > this._info.MaxNoOfMsgsAllowed)
+                    if (ThresholdMessageCount > maxNoOfMsgsAllowed)
                     {
-                         exception = "ThrottlingExceptionMsgsBfrLogon- ThresholdTimeCount: " + ThresholdTimeCount + " ThresholdMessageCount: " + ThresholdMessageCount + ",Threshold Limit for user: " + this._info.MaxNoOfMsgsAllowed + ",VarianceTimeCount: " + VarianceTimeCount + ",VarianceCount: " + VarianceCount + ",SameSecondVarianceCount: " + SameSecondVarianceCount + ",NewThresholdTimeCount: " + currentTime + ",For SocketId: " + _hashCode.ToString();
+                         exception = "ThrottlingExceptionMsgsBfrLogon- ThresholdTimeCount: " + ThresholdTimeCount + " ThresholdMessageCount: " + ThresholdMessageCount + ",Threshold Limit for user: " + maxNoOfMsgsAllowed + ",VarianceTimeCount: " + VarianceTimeCount + ",VarianceCount: " + VarianceCount + ",SameSecondVarianceCount: " + SameSecondVarianceCount + ",NewThresholdTimeCount: " + currentTime + ",For SocketId: " + _hashCode.ToString();
                         if (ErrorEvent != null)
                         {
                             Exception driverExc = new Exception(exception);
@@ -1257,10 +1269,12 @@ namespace RENBEMEX.Components.Handlers
             long currentTime = (DateTime.Now.Ticks - AppStartDate) / TimeSpan.TicksPerMillisecond;
             long timeNow = currentTime;
 
-            // -1 is only the initial value. It makes the first message count inside a window that
-            // never ends until the first reset sets a real start time.
+            // -1 is only the initial value. The first message then counts inside a window that
+            // starts with it.
             if (timeNow < VarianceTimeCount + this._info.VarianceTimeValue * 1000 || VarianceTimeCount == -1)
             {
+                if (VarianceTimeCount == -1)
+                    VarianceTimeCount = timeNow;
                 // m_TotalMessagesinVarianceTime starts at 1, so the first message in a window
                 // counts as 2. Example: with ThresholdPerInterval 100, the 100th message already
                 // trips the check below.
