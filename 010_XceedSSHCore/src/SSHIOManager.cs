@@ -100,8 +100,9 @@ namespace Xceed.SSH.Core
 		{
 			m_readStream.AddBuffer( data, dataOffset, count );
 
-			if( m_dataReceived != null )
-				m_dataReceived( data, dataOffset, count );
+			SSHIOManager.DataReceivedDelegate dataReceived = m_dataReceived;
+			if( dataReceived != null )
+				dataReceived( data, dataOffset, count );
 
 			return true;
 		}
@@ -129,6 +130,7 @@ namespace Xceed.SSH.Core
 					
 			if( m_readThread == null )
 			{
+				this.m_abortingReadThread = false;
 				m_readThread = new Thread( new ThreadStart( ReadThread ) );
 				m_readThread.Name = "SSHIOManager";
 				m_readThread.Start();
@@ -170,7 +172,7 @@ namespace Xceed.SSH.Core
 
 		/// <summary>
 		/// Runs until end of stream, abort or error. Failures are kept in m_readThreadException
-		/// instead of escaping the thread.
+		/// instead of escaping the thread, and the end marker is queued for waiting readers.
 		/// </summary>
 		private void ReadThread()
 		{
@@ -214,6 +216,8 @@ namespace Xceed.SSH.Core
 				if( !this.m_abortingReadThread )
 				{
 					m_readThreadException = ex;
+					// Readers waiting on the stream get its end instead of blocking.
+					this.OnEndOfStream();
 				}
 				else
 				{
@@ -223,6 +227,7 @@ namespace Xceed.SSH.Core
 			catch( Exception ex )
 			{				
 				m_readThreadException = ex;
+				this.OnEndOfStream();
 
 				// The outer exception and every inner exception are each traced with their stack.
 				string message = string.Format( "-->{0}: {1}\n{2}", ex.GetType().Name, ex.Message, ex.StackTrace );
@@ -472,6 +477,12 @@ namespace Xceed.SSH.Core
 				IOManagerInternal = ioManager;
 				BuffersInternal = new Queue<BufferInfo>();
 				m_readEvent = new ManualResetEvent( false );
+			}
+
+			protected override void Dispose( bool disposing )
+			{
+				m_readEvent.Close();
+				base.Dispose( disposing );
 			}
 
 			/// <summary>

@@ -232,9 +232,13 @@ namespace Xceed.SSH.Core
         if( this.m_readThread != null )
         {
           // Abort makes ReadThread take its ThreadAbortException branch. Join then waits for it to
-          // finish before the shared lists are cleared under it.
-          this.m_readThread.Abort();
-          this.m_readThread.Join();
+          // finish before the shared lists are cleared under it. A packet handler disconnecting on
+          // the read thread itself is not aborted; ReadThread ends once the handler returns.
+          if( this.m_readThread != Thread.CurrentThread )
+          {
+            this.m_readThread.Abort();
+            this.m_readThread.Join();
+          }
           this.m_readThread = null;
         }
 
@@ -328,6 +332,10 @@ namespace Xceed.SSH.Core
             break;
 
           this.OnPacketReceived(packet);
+
+          // A packet handler that disconnected has released this thread.
+          if( this.m_readThread != Thread.CurrentThread )
+            break;
         }
       }
       catch( ThreadAbortException )
@@ -372,9 +380,15 @@ namespace Xceed.SSH.Core
 
       // The wrapper yields each added receiver in order and then this manager as the final
       // default. Each receiver is expected to call MoveNext itself to hand off to the next one.
+      // It walks a copy, so a receiver added meanwhile takes part from the next packet on.
+      List<ISSHPacketReceiver> receivers;
+      lock(this.m_packetReceiveLock)
+      {
+        receivers = new List<ISSHPacketReceiver>(this.PacketReceiversInternal);
+      }
       PacketProcessorEnumerator<ISSHPacketReceiver> enumerator
         = new PacketProcessorEnumerator<ISSHPacketReceiver>(
-        this.PacketReceiversInternal.GetEnumerator(), this);
+        receivers.GetEnumerator(), this);
       enumerator.MoveNext();
       ISSHPacketReceiver receiver = enumerator.Current;
 
@@ -616,9 +630,14 @@ namespace Xceed.SSH.Core
 
       int count = 0;
 
+      List<ISSHPacketSender> senders;
+      lock(this.m_packetSendLock)
+      {
+        senders = new List<ISSHPacketSender>(this.PacketSendersInternal);
+      }
       PacketProcessorEnumerator<ISSHPacketSender> enumerator
         = new PacketProcessorEnumerator<ISSHPacketSender>(
-        this.PacketSendersInternal.GetEnumerator(), this);
+        senders.GetEnumerator(), this);
       enumerator.MoveNext();
       ISSHPacketSender sender = enumerator.Current;
 

@@ -135,6 +135,61 @@ namespace SSH.Tests
             }
         }
 
+        public class PassOn : ISSHPacketReceiver
+        {
+            public void ReadPacket(IEnumerator<ISSHPacketReceiver> enumerator, Stream stream, ref int packetLength, ref SSHPacket packet, ref int count)
+            {
+                SSHPacketIOManager.GetNextPacketReceiver(enumerator).ReadPacket(enumerator, stream, ref packetLength, ref packet, ref count);
+            }
+        }
+
+        [Fact]
+        public void ReceiverAddedDuringARead()
+        {
+            using (var pair = new LoopbackPair())
+            {
+                Thread.Sleep(200);
+                pair.Server.PacketIOManager.AddPacketReceiver(new PassOn());
+                pair.Client.PacketIOManager.SendPayload(new TextPayload { Text = "first" });
+                pair.Client.PacketIOManager.SendPayload(new TextPayload { Text = "second" });
+                Assert.Equal("first", pair.Server.PacketIOManager.ReceivePayload<TextPayload>().Text);
+                Assert.Equal("second", pair.Server.PacketIOManager.ReceivePayload<TextPayload>().Text);
+            }
+        }
+
+        [Fact]
+        public void WaitersWakeWhenTheConnectionEnds()
+        {
+            using (var pair = new LoopbackPair())
+            {
+                pair.Server.PacketIOManager.AddPacketHandler(201, p => { Thread.Sleep(300); pair.Server.DisconnectPacketIOManager(); return true; }, SSHPacketIOManager.PacketHandlerPriorityNormal);
+                pair.Client.PacketIOManager.SendPayload(new EmptyPayload());
+                Assert.Throws<SSHDisconnectedException>(() => pair.Server.PacketIOManager.ReceivePayload<TextPayload>());
+            }
+
+            var manager = new SSHConnectionManager(new FailingIOProvider(), new NoProtocols(), null) { ReceivePayloadTimeout = 5000 };
+            manager.OnConnecting();
+            manager.OnConnected(true);
+            Assert.Throws<SSHDisconnectedException>(() => manager.ConnectPacketIOManager().ReceivePayload<TextPayload>());
+            manager.DisconnectPacketIOManager();
+            manager.OnDisconnecting();
+            manager.OnDisconnected(true);
+        }
+
+        class FailingStream : MemoryStream
+        {
+            public override int Read(byte[] buffer, int offset, int count) { Thread.Sleep(300); throw new IOException("link down"); }
+        }
+
+        public class FailingIOProvider : ISSHIOProvider
+        {
+            public void DoConnect() { }
+            public void DoDisconnect() { }
+            public Stream InputStream { get { return new FailingStream(); } }
+            public int InputStreamBufferSize { get { return 16; } }
+            public Stream OutputStream { get { return Stream.Null; } }
+        }
+
         [Fact]
         public void DisconnectedPacketManagerRefusesToSend()
         {
