@@ -301,6 +301,10 @@ namespace Components.Tests
             Assert.Contains("4,[R],DriverType: 1" + Environment.NewLine + "7,8,", WaitFor("BYTES.Log", "7,8,"));
             Assert.Contains(":::throttled " + marker, WaitFor(DriverMethods.LOG_MSGNO_FILENAME, marker));
             Assert.Contains(",1,2," + marker, WaitFor(DriverMethods.LOG_VARIANCE_FILENAME, marker));
+
+            LogManager.Write(new LogField("last " + marker, FileType.EXCEPTION));
+            LogManager.Dispose();
+            Assert.Contains("last " + marker, ReadShared(errors));
         }
 
         [Fact]

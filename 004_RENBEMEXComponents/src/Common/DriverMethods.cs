@@ -112,7 +112,7 @@ namespace RENBEMEX.Components.Common
 					FileStream fsBytes = new FileStream("BYTES.Log", FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
 					tw = new StreamWriter(fsBytes);
 				}
-				tw.WriteLine(System.DateTime.Now.ToString() + ":::" + strBytes);
+				tw.WriteLine(System.DateTime.Now.ToString() + ":::" + (logObject.ErrorString.Length > 0 ? logObject.ErrorString + ":" : "") + strBytes);
 				tw.Flush();
 			}
 			catch (Exception)

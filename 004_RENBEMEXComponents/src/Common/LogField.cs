@@ -172,8 +172,7 @@ namespace RENBEMEX.Components.Common
             {
                 MessageString = "SocketID = " + SocketID.ToString() + " | " + MessageString;
             }
-            // "hh" is a 12-hour clock with no AM/PM, so 01:00 and 13:00 both print as 01.
-            MessageString = System.DateTime.Now.ToString("hh:mm:ss:ffff") + " : " + MessageString + System.Environment.NewLine;
+            MessageString = System.DateTime.Now.ToString("HH:mm:ss:ffff") + " : " + MessageString + System.Environment.NewLine;
         }
 
         /// <summary>
@@ -184,7 +183,7 @@ namespace RENBEMEX.Components.Common
         {
             MessageString = strMessage;
             this.Destination = destType;
-            MessageString = System.DateTime.Now.ToString("hh:mm:ss:ffff") + " : " + MessageString + System.Environment.NewLine;
+            MessageString = System.DateTime.Now.ToString("HH:mm:ss:ffff") + " : " + MessageString + System.Environment.NewLine;
         }
 
         public LogField(System.Exception Ex, FileType destType, int SocketID, byte[] byteMessage)
@@ -204,7 +203,7 @@ namespace RENBEMEX.Components.Common
             {
                 MessageString = "SocketID = " + SocketID.ToString() + " | " + MessageString;
             }
-            MessageString = System.DateTime.Now.ToString("hh:mm:ss:ffff") + " : " + MessageString + System.Environment.NewLine;
+            MessageString = System.DateTime.Now.ToString("HH:mm:ss:ffff") + " : " + MessageString + System.Environment.NewLine;
             // Null or empty byte arrays add nothing, so the record stays a single line.
             if (byteMessage != null && byteMessage.Length > 0)
             {

@@ -74,12 +74,12 @@ namespace RENBEMEX.Components.Common
 
 		/// <summary>
 		/// Sleeps while the queue is empty and is woken by the enqueue event. All exceptions are
-		/// swallowed so the loop survives any failed write.
+		/// swallowed so the loop survives any failed write. It ends once Dispose has released it.
 		/// </summary>
 		private static void SocDriverToLogManagerQueueThread()
 		{
 			LogField log = null;
-			while (true)
+			while (m_SocDriverToLogManagerQueueDrainer == Thread.CurrentThread)
 			{
 				try
 				{
@@ -102,8 +102,9 @@ namespace RENBEMEX.Components.Common
 		}
 
         /// <summary>
-        /// Spins until the drainer has emptied the queue, then closes the error writer. It calls
-        /// Initialize-created state, so it needs Initialize to have run first.
+        /// Spins until the drainer has emptied the queue, lets it finish its last write and end,
+        /// then closes the error writer. It calls Initialize-created state, so it needs Initialize
+        /// to have run first.
         /// </summary>
         public static void Dispose()
         {
@@ -111,7 +112,10 @@ namespace RENBEMEX.Components.Common
             {
                 // Wait for all logged messages to be written to files
             }
+            Thread drainer = m_SocDriverToLogManagerQueueDrainer;
             m_SocDriverToLogManagerQueueDrainer = null;
+            m_mreSocDriverToLogManagerQueueDrainer?.Set();
+            drainer?.Join();
             m_mreSocDriverToLogManagerQueueDrainer = null;
             Instance = null;
             if (DriverMethods.SWErrors != null)
