@@ -47,12 +47,13 @@ namespace RENBEMEX.OMS.Common
 		}
 
         /// <summary>
-        /// StackFrame(1) is the caller of this method, so Class and Method name the code that built
-        /// the message.
+        /// StackFrame(1) is the caller of this method, or of Publish when that called it, so Class
+        /// and Method name the code that built the message.
         /// </summary>
         public static string GetExceptionMessage(Exception error)
         {
             System.Diagnostics.StackFrame sf = new System.Diagnostics.StackFrame(1);
+            if (sf.GetMethod().DeclaringType == typeof(ExceptionMgr)) sf = new System.Diagnostics.StackFrame(2);
             string ErrorMessage = "Error Occured : " + error.Message + System.Environment.NewLine + "-----------------------------------------" + System.Environment.NewLine +
                                   "Date/Time : " + System.DateTime.Now.ToString() + System.Environment.NewLine +
                                   "Class : " + sf.GetMethod().DeclaringType.Name + System.Environment.NewLine +
@@ -112,12 +113,13 @@ namespace RENBEMEX.OMS.Common
 		private static ErrorOccuredHandler _registeredHandler;
 		
 		/// <summary>
-		/// Local copy not taken; with no handlers registered, errors are only notified.
+		/// Raises a local copy; with no handlers registered, errors are only notified.
 		/// </summary>
 		private static void raiseDelegate(Exception _error)
 		{
-			if(_registeredHandler != null)
-				_registeredHandler(_error);
+			ErrorOccuredHandler handler = _registeredHandler;
+			if(handler != null)
+				handler(_error);
 		}
 		
 		public static void RegisterErrorHandler(ErrorOccuredHandler _handler)
@@ -160,6 +162,7 @@ namespace RENBEMEX.OMS.Common
             frmError.SetErrorstring(castraceimp);
             // Modal, so it blocks the calling thread until the dialog closes.
             System.Windows.Forms.DialogResult result = frmError.ShowDialog();
+            frmError.Dispose();
             
             if (result == System.Windows.Forms.DialogResult.OK)
                 ThreadPool.QueueUserWorkItem(new WaitCallback(WriteDumpThreadProc));

@@ -432,10 +432,10 @@ namespace RENBEMEX.OMS.Common
                 next = ~notfound;
                 if (next < StoreItemList.Count)
                 {
-                    // The item at the insertion point is compared through its own IComparable, not
-                    // through Comparer. Both orders must agree.
-                    System.IComparable arrayItem = (System.IComparable)StoreItemList[next];
-                    int result = arrayItem.CompareTo(storeItem);
+                    // The item at the insertion point is compared through Comparer, the order the
+                    // search used.
+                    object arrayItem = StoreItemList[next];
+                    int result = Comparer.Compare(arrayItem, storeItem);
                     if (result < 0)
                     {
                         pos = next + 1;
@@ -806,8 +806,8 @@ namespace RENBEMEX.OMS.Common
         }
 
         /// <summary>
-        /// Returns the run from the found position up to the last later item whose key matches. If
-        /// no item matches, it returns an empty array.
+        /// Returns the run from the first item whose key matches up to the last later item whose
+        /// key matches. If no item matches, it returns an empty array.
         /// </summary>
         public object[] GetAll(object key)
         {
@@ -816,6 +816,9 @@ namespace RENBEMEX.OMS.Common
             pos = m_StoreItemList.BinarySearch(key);
             if (pos >= 0 && pos < StoreItemList.Count)
             {
+                // The search may land anywhere in a run of matches, so step back to its start.
+                while (pos > 0 && ((IComparableItem)StoreItemList[pos - 1]).KeyEquals(key) == 0)
+                    pos--;
                 next = pos;
                 int equals = -1;
                 // The whole tail of the list is scanned, so next ends at the last match, not at
@@ -1021,11 +1024,11 @@ namespace RENBEMEX.OMS.Common
         {
             get
             {
-                // The bounds are checked before the lock is taken. This returns null instead of
+                // The bounds are checked under the lock. This returns null instead of
                 // throwing when the index is out of range.
-                if (index >= 0 && index < Count())
+                lock (m_StoreItemList)
                 {
-                    lock (m_StoreItemList)
+                    if (index >= 0 && index < Count())
                     {
                         return m_StoreItemList[index];
                     }
@@ -1250,21 +1253,24 @@ namespace RENBEMEX.OMS.Common
         }
 
         /// <summary>
-        /// The source list takes its own lock inside GetItemList while this list's lock is held.
+        /// The source list's items are taken before this list's lock, so two lists copying from
+        /// each other cannot deadlock.
         /// </summary>
         public void CopyFrom(IStoreList list)
         {
+            object[] items = list.GetItemList();
             lock (m_StoreItemList)
             {
-                StoreItemList.AddRange(list.GetItemList());
+                StoreItemList.AddRange(items);
             }
         }
 
         public void CopyFrom(IStoreList list, int startPosition)
         {
+            object[] items = list.GetItemList(startPosition);
             lock (m_StoreItemList)
             {
-                StoreItemList.AddRange(list.GetItemList(startPosition));
+                StoreItemList.AddRange(items);
             }
         }
         public void CopyTo(Array array)

@@ -59,11 +59,11 @@ namespace RENBEMEX.OMS.Common
         {
             try
             {                
-                // opens the crash file, creates it if it does not exist.
-                FileStream fs = new FileStream(fileName,FileMode.OpenOrCreate, FileAccess.ReadWrite);
-                
-                // Full memory makes the file about as large as the process memory in use.
-                MiniDumpWriteDump(Process.GetCurrentProcess().Handle,
+                // creates the crash file, replacing any older file of that name; it is closed on return.
+                using (FileStream fs = new FileStream(fileName,FileMode.Create, FileAccess.ReadWrite))
+                // Full memory makes the file about as large as the process memory in use. The
+                // result is the native call's.
+                return MiniDumpWriteDump(Process.GetCurrentProcess().Handle,
                                                         Process.GetCurrentProcess().Id,
                                                         fs.Handle,
                                                         MINIDUMP_TYPE.MiniDumpWithDataSegs |
@@ -78,8 +78,6 @@ namespace RENBEMEX.OMS.Common
                                                         (IntPtr)0,
                                                         (IntPtr)0,
                                                         (IntPtr)0);
-                
-                return true;
             }
             catch (Exception ex)
             {

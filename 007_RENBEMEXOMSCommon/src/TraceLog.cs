@@ -62,6 +62,10 @@ namespace RENBEMEX.OMS.Common
         {
             try
             {
+                // The listener of a previous LogFileName is closed first.
+                if (m_TraceListener != null)
+                    m_TraceListener.Dispose();
+                m_TraceListener = null;
                 if (!Directory.Exists(Path.GetDirectoryName(LogFileName)))
                     Directory.CreateDirectory(Path.GetDirectoryName(LogFileName));
 
@@ -114,9 +118,7 @@ namespace RENBEMEX.OMS.Common
                     return;
                 if (IsDisposed)
                     return;
-                // "hh" is the 12-hour clock with no AM/PM, and milliseconds are not zero-padded:
-                // 14:05:09.007 prints as 02:05:09.7.
-                m_TraceListener.WriteLine(datetime.ToString("hh:mm:ss.") + datetime.Millisecond + " : " + stringlog);
+                m_TraceListener.WriteLine(datetime.ToString("HH:mm:ss.fff") + " : " + stringlog);
                 m_TraceListener.Flush();
             }
             catch (Exception exp)
@@ -134,7 +136,7 @@ namespace RENBEMEX.OMS.Common
                 if (IsDisposed)
                     return;
                 DateTime datetime = DateTime.Now;
-                m_TraceListener.WriteLine(datetime.ToString("hh:mm:ss.") + datetime.Millisecond + " : " + stringlog);
+                m_TraceListener.WriteLine(datetime.ToString("HH:mm:ss.fff") + " : " + stringlog);
                 m_TraceListener.Flush();
             }
             catch (Exception exp)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -129,6 +130,10 @@ namespace OMSCommon.Tests
             Assert.Equal(-1, list.Remove(4));
             Assert.Null(list[10]);
             Assert.Equal("4 items", list.Name);
+
+            ((BinarySortedList)list).Sort(Comparer<int>.Create((x, y) => y.CompareTo(x)));
+            list.Add(4);
+            Assert.Equal(new[] { 9, 5, 4, 3, 1 }, list.GetItemList().Cast<int>());
         }
 
         [Fact]
@@ -150,11 +155,12 @@ namespace OMSCommon.Tests
             store.Add(1, new Keyed(1, "a"));
             store.Add(2, new Keyed(2, "b2"));
             store.Add(3, new Keyed(3, "c"));
-            Assert.Equal(new[] { 1, 2, 2, 3 }, store.GetItemList().Cast<Keyed>().Select(k => k.Key));
-            Assert.Equal(2, store.GetAll(2).Length);
+            store.Add(2, new Keyed(2, "b3"));
+            Assert.Equal(new[] { 1, 2, 2, 2, 3 }, store.GetItemList().Cast<Keyed>().Select(k => k.Key));
+            Assert.Equal(3, store.GetAll(2).Length);
             Assert.Empty(store.GetAll(7));
             store.Remove(2);
-            Assert.Single(store.GetAll(2));
+            Assert.Equal(2, store.GetAll(2).Length);
             Assert.False(store.Contains(7));
         }
 
@@ -240,10 +246,12 @@ namespace OMSCommon.Tests
             log.WriteLog("before a file");
             log.LogFileName = file;
             log.WriteLog("plain");
+            log.LogFileName = file;
+            Assert.Equal(file, log.LogFileName);
             log.WriteLog(new DateTime(2020, 1, 1, 14, 5, 9, 7), "stamped");
             log.Dispose();
             log.WriteLog("after dispose");
-            Assert.Equal(new[] { "plain", "02:05:09.7 : stamped" }, File.ReadAllLines(file));
+            Assert.Equal(new[] { "plain", "14:05:09.007 : stamped" }, File.ReadAllLines(file));
         }
     }
 
@@ -266,6 +274,17 @@ namespace OMSCommon.Tests
 
             Assert.Equal(5, raised.Count);
             Assert.Contains("Inner Exception " + Environment.NewLine + "inner cause", ExceptionMgr.GetExceptionMessage(error));
+        }
+
+        [Fact]
+        public void DumpReplacesAnOlderFileAndClosesIt()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "omscommon-tests", Guid.NewGuid() + ".dmp");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, new byte[1 << 20]);
+            Assert.True(ExceptionMgr.GenerateDumpFile(file));
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+            Assert.InRange(new FileInfo(file).Length, 1, (1 << 20) - 1);
         }
 
         [Fact]
