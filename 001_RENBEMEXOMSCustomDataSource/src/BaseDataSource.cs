@@ -55,9 +55,15 @@ namespace RENBEMEX.OMS.CustomDataSource
             throw new Exception("The method or operation is not implemented.");
         }
        
+        /// <summary>
+        /// Creates an ItemType item with its parameterless constructor and adds it through
+        /// AddNewItem.
+        /// </summary>
         public object AddNew()
         {
-            throw new Exception("Use AddNewItem to add item to the datasource.");
+            object item = Activator.CreateInstance(ItemType);
+            AddNewItem(item);
+            return item;
         }
         public bool AllowEdit
         {

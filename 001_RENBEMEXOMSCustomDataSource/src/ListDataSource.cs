@@ -218,51 +218,56 @@ namespace RENBEMEX.OMS.CustomDataSource
         public override void Remove(object value)
         {
             int index = -1;
+            int copyIndex = -1;
 
             if (DataFilterInfo.DataFilter == null)
             {
                 index = ItemList.IndexOf(value);
-                ItemList.RemoveAt(index);
+                if (index >= 0)
+                    ItemList.RemoveAt(index);
             }
             else
             {
-                // When a comparer is set, the position is found by binary search, which relies on
-                // ItemList being kept in comparer order.
+                // On a source flagged ISSorted, the position is found by binary search, which relies
+                // on ItemList being kept in comparer order.
                 if (DataFilterInfo.DataFilter.Filter(value, DataFilterInfo.FilterValues) == true)
                 {
-                    if (DataComparer == null)
+                    if (DataComparer == null || (Behaviour & DataSourceBehaviour.ISSorted) != DataSourceBehaviour.ISSorted)
                         index = ItemList.IndexOf(value);
                     else
                         index = ItemList.BinarySearch(value, DataComparer);
 
-                    ItemList.RemoveAt(index);
+                    if (index >= 0)
+                        ItemList.RemoveAt(index);
                 }
 
                 // The value is always removed from the full copy too, even when it was not visible
                 // under the filter.
-                int copyIndex = ItemListCopy.IndexOf(value);
-                ItemListCopy.RemoveAt(copyIndex);
+                copyIndex = ItemListCopy.IndexOf(value);
+                if (copyIndex >= 0)
+                    ItemListCopy.RemoveAt(copyIndex);
             }
 
-            // Index stays -1 when a filtered-out value is removed only from the copy, so that case
-            // raises ArgumentException even though the removal succeeded.
+            // Index stays -1 when a filtered-out value is removed only from the copy; only a value
+            // found in neither list raises ArgumentException.
             if (index >= 0)
             {
                 this.ONListChange(new ListChangedEventArgs(ListChangedType.ItemDeleted, index));
 
             }
-            else
+            else if (copyIndex < 0)
             {
                 throw new ArgumentException("value not found", "value");
             }
         }
 
         /// <summary>
-        /// Only the visible list is touched; while a filter is active the copy still holds the
-        /// item.
+        /// While a filter is active the item is removed from the copy as well.
         /// </summary>
         public override void RemoveAt(int index)
         {
+            if (DataFilterInfo.DataFilter != null)
+                ItemListCopy.RemoveAt(ItemListCopy.IndexOf(ItemList[index]));
             ItemList.RemoveAt(index);
             this.ONListChange(new ListChangedEventArgs(ListChangedType.ItemDeleted, index));
         }
@@ -397,8 +402,8 @@ namespace RENBEMEX.OMS.CustomDataSource
                 }
                 else
                 {
-                    // add to copy of the list and dont show
-                    rv = -1 * ItemListCopy.Add(value);
+                    // add to copy of the list and dont show; no ItemAdded is raised for it
+                    return -1 * ItemListCopy.Add(value);
                 }
             }
 
@@ -462,8 +467,8 @@ namespace RENBEMEX.OMS.CustomDataSource
         }
 
         /// <summary>
-        /// Returns the first visible row whose value equals key. A null value in that column throws
-        /// a NullReferenceException on Equals.
+        /// Returns the first visible row whose value equals key; a null value matches only a null
+        /// key.
         /// </summary>
         public override int Find(PropertyDescriptor property, object key)
         {
@@ -473,7 +478,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             {
                 value = property.GetValue(ItemList[i]);
 
-                if (value.Equals(key))
+                if (Equals(value, key))
                     return i;
             }
             return -1;
@@ -779,9 +784,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             PropertyDescriptor prop = ItemAllProperties[column];
             for (int i = 0; i < listCopy.Count(); i++)
             {
-                // This is an unboxing cast, so the column must hold double values exactly; an int
-                // or decimal column throws InvalidCastException.
-                sum += (double)prop.GetValue(listCopy[i]);
+                sum += Convert.ToDouble(prop.GetValue(listCopy[i]));
             }
             // The divisor is the total count, not the number of matching rows. An empty list gives
             // 0/0 = NaN.
@@ -809,7 +812,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             {
                 if (df.Filter((object)listCopy[i], values))
                 {
-                    sum += (double)prop.GetValue(listCopy[i]);
+                    sum += Convert.ToDouble(prop.GetValue(listCopy[i]));
                     count++;
                 }
             }
@@ -862,7 +865,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             {
                 if (df.Filter((object)listCopy[i], values))
                 {
-                    max = Math.Max(max, (double)prop.GetValue(listCopy[i]));
+                    max = Math.Max(max, Convert.ToDouble(prop.GetValue(listCopy[i])));
                     count++;
                 }
             }
@@ -886,7 +889,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             PropertyDescriptor prop = ItemAllProperties[column];
             for (int i = 0; i < listCopy.Count(); i++)
             {
-                min = Math.Min(min, (double)prop.GetValue(listCopy[i]));
+                min = Math.Min(min, Convert.ToDouble(prop.GetValue(listCopy[i])));
             }
             return listCopy.Count() == 0 ? 0.00 : min;
         }
@@ -912,7 +915,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             {
                 if (df.Filter((object)listCopy[i], values))
                 {
-                    min = Math.Min(min, (double)prop.GetValue(listCopy[i]));
+                    min = Math.Min(min, Convert.ToDouble(prop.GetValue(listCopy[i])));
                     count++;
                 }
             }
@@ -1130,8 +1133,8 @@ namespace RENBEMEX.OMS.CustomDataSource
                 bool present = this.ItemList.Contains(obj);
                 if (!present)
                 {
-                    // This is a plain append, so the visible list's sort order is not preserved.
-                    int index = ItemList.Add(obj);
+                    // Placed by the comparer when there is one, as AddNewItem does under a filter.
+                    int index = DataComparer == null ? ItemList.Add(obj) : ItemList.Add(obj, DataComparer);
                     if (index >= 0)
                     {
                         // raise an event that a new item got added
@@ -1182,7 +1185,7 @@ namespace RENBEMEX.OMS.CustomDataSource
             for (int n = 0; n < count; n++)
             {
                 value = pd.GetValue(storeList[n]);
-                if (value.Equals(key))
+                if (Equals(value, key))
                 {
                     return storeList[n];
                 }
@@ -1234,8 +1237,7 @@ namespace RENBEMEX.OMS.CustomDataSource
 
             // need to change the ItemList
             int index = -1;
-            // For the ItemAdded transition data stays null, so null is what gets added to
-            // ItemList.
+            // For the ItemAdded transition data is the item found by key in the full set.
             object data = null;
             PropertyDescriptor pd = null;
             if (change == ListChangedType.ItemChanged || change == ListChangedType.ItemDeleted)
@@ -1255,9 +1257,8 @@ namespace RENBEMEX.OMS.CustomDataSource
                 for (int n = 0; n < count; n++)
                 {
                     sourceValue = pd.GetValue(storeList[n]);
-                    // Finds the row by key in the visible list only. A null column value throws a
-                    // NullReferenceException here.
-                    if (sourceValue.Equals(key))
+                    // Finds the row by key in the visible list only.
+                    if (Equals(sourceValue, key))
                     {
                         index = n;
                         break;
@@ -1283,6 +1284,9 @@ namespace RENBEMEX.OMS.CustomDataSource
             }
             else if (change == ListChangedType.ItemAdded)
             {
+                data = this.Get(column, key);
+                if (data == null)
+                    return;
                 int loc;
                 if (DataComparer == null)
                     loc = ItemList.Add(data);

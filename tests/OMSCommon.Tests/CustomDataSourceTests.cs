@@ -20,6 +20,10 @@ namespace OMSCommon.Tests
         [PropertyUsage(true, 2)]
         public int Volume { get; set; }
 
+        public Quote()
+        {
+        }
+
         public Quote(string symbol, double price, int volume)
         {
             Symbol = symbol;
@@ -133,6 +137,9 @@ namespace OMSCommon.Tests
             Assert.Equal(2, source.Find("Symbol", 1, "C"));
             Assert.Equal(2, source.Find(0, "item.Volume >= (int)values[0]", 300));
             Assert.Equal("CCC", ((Quote)source.Get("Volume", 300)).Symbol);
+
+            Assert.IsType<Quote>(((IBindingList)source).AddNew());
+            Assert.Equal(2, source.Find("Symbol", "BBB"));
         }
 
         [Fact]
@@ -141,6 +148,7 @@ namespace OMSCommon.Tests
             QuoteSource source = Filled();
             Assert.Equal(60, source.Sum("Price"));
             Assert.Equal(20, source.Avg("Price"));
+            Assert.Equal(200, source.Avg("Volume"));
             Assert.Equal(300, source.Max("Volume"));
             Assert.Equal(10, source.Min("Price"));
             Assert.Equal(50, source.Sum("Price", "item.Volume > (int)values[0]", 100));
@@ -153,6 +161,41 @@ namespace OMSCommon.Tests
             Assert.Equal(-2.5, negative.Max("Price", "item.Price < 0"));
             Assert.Equal(0, new QuoteSource().Min("Price"));
             Assert.Equal(0, negative.Max("Price", "item.Price > 0"));
+        }
+
+        [Fact]
+        public void FilteredUpdatesAndRemovalsKeepBothLists()
+        {
+            QuoteSource source = Filled();
+            source.ApplyFilter("item.Price > 15");
+            Quote aaa = source.ToArray().Cast<Quote>().Single(q => q.Symbol == "AAA");
+            aaa.Price = 25;
+            source.ItemUpdated(aaa);
+            Assert.Equal(new[] { "BBB", "AAA", "CCC" }, Symbols(source));
+            var low = new Quote("LOW", 5, 50);
+            source.AddNewItem(low);
+            low.Price = 40;
+            source.HandleItemUpdate("Symbol", "LOW", false, true);
+            Assert.Equal(new[] { "BBB", "AAA", "CCC", "LOW" }, Symbols(source));
+
+            var hidden = new Quote("HID", 1, 1);
+            source.AddNewItem(hidden);
+            source.Remove(hidden);
+            source.RemoveAt(0);
+            Assert.Throws<ArgumentException>(() => source.Remove(new Quote("NEW", 50, 1)));
+            source.RemoveFilter();
+            Assert.Equal(new[] { "AAA", "CCC", "LOW" }, Symbols(source));
+            Assert.Throws<ArgumentException>(() => source.Remove(new Quote("NEW", 50, 1)));
+
+            var table = new DataTable();
+            table.Columns.Add("Symbol", typeof(string));
+            table.Columns.Add("Price", typeof(double));
+            table.Columns.Add("Volume", typeof(int));
+            foreach (string symbol in new[] { "Z", "Y", "X" }) table.Rows.Add(symbol, 1.0, 1);
+            var unsorted = new QuoteSource(table.CreateDataReader());
+            unsorted.ApplyFilter("item.Price > 0");
+            unsorted.Remove(unsorted.ToArray().Cast<Quote>().Single(q => q.Symbol == "X"));
+            Assert.Equal(new[] { "Z", "Y" }, Symbols(unsorted));
         }
 
         [Fact]
