@@ -138,6 +138,7 @@ namespace RENBEMEX.Utilities.Compression
 				//Check if the Compression is success
 				if( errno != 0)
 				{
+					XzFree(iBufCompress);
 					throw new DriverException(bytesToCompress,"XCeedCompressor:Compress()",errno);
 				}
 				//set aside memory for the compressed data
@@ -200,6 +201,7 @@ namespace RENBEMEX.Utilities.Compression
                                         
 				if(nError != 0)
 				{
+					XzFree(iBuf_DeCompress);
 					throw new DriverException(bytesCompressed,"XCeedCompressor:DeCompress",nError);
 				}
 				//set memory for uncompressed data
