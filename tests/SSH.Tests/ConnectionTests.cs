@@ -181,13 +181,9 @@ namespace SSH.Tests
             public override int Read(byte[] buffer, int offset, int count) { Thread.Sleep(300); throw new IOException("link down"); }
         }
 
-        public class FailingIOProvider : ISSHIOProvider
+        class FailingIOProvider : StateTests.NullIOProvider, ISSHIOProvider
         {
-            public void DoConnect() { }
-            public void DoDisconnect() { }
-            public Stream InputStream { get { return new FailingStream(); } }
-            public int InputStreamBufferSize { get { return 16; } }
-            public Stream OutputStream { get { return Stream.Null; } }
+            public new Stream InputStream { get { return new FailingStream(); } }
         }
 
         [Fact]
