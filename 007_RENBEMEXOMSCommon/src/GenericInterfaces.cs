@@ -432,10 +432,10 @@ namespace RENBEMEX.OMS.Common
                 next = ~notfound;
                 if (next < StoreItemList.Count)
                 {
-                    // The item at the insertion point is compared through Comparer, the order the
-                    // search used.
+                    // The item at the insertion point is compared in the order the search used:
+                    // Comparer, or the default order when it is null.
                     object arrayItem = StoreItemList[next];
-                    int result = Comparer.Compare(arrayItem, storeItem);
+                    int result = (Comparer ?? System.Collections.Comparer.Default).Compare(arrayItem, storeItem);
                     if (result < 0)
                     {
                         pos = next + 1;
