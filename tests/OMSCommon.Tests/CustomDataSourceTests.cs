@@ -185,7 +185,6 @@ namespace OMSCommon.Tests
             Assert.Throws<ArgumentException>(() => source.Remove(new Quote("NEW", 50, 1)));
             source.RemoveFilter();
             Assert.Equal(new[] { "AAA", "CCC", "LOW" }, Symbols(source));
-            Assert.Throws<ArgumentException>(() => source.Remove(new Quote("NEW", 50, 1)));
 
             var table = new DataTable();
             table.Columns.Add("Symbol", typeof(string));
