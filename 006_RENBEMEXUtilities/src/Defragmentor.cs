@@ -74,8 +74,7 @@ namespace RENBEMEX.Utilities
                 strMessageLength += "0";
             }
             strMessageLength += Convert.ToString(message.Length);
-            if (strMessageLength.Length > 5)
-                throw new ArgumentException("Message of " + strMessageLength + " bytes exceeds the 5-digit length header", "message");
+            CheckHeaderFits(strMessageLength);
 
             System.Text.Encoding.ASCII.GetBytes(strMessageLength, 0, strMessageLength.Length, tempMessage, 0);
 
@@ -110,8 +109,7 @@ namespace RENBEMEX.Utilities
                 strMessageLength += "0";
             }
             strMessageLength += Convert.ToString(tempMessage.Length - 5);
-            if (strMessageLength.Length > 5)
-                throw new ArgumentException("Message of " + strMessageLength + " bytes exceeds the 5-digit length header", "message");
+            CheckHeaderFits(strMessageLength);
             System.Text.Encoding.ASCII.GetBytes(strMessageLength, 0, strMessageLength.Length, tempMessage, 0);
             
             return tempMessage;
@@ -135,9 +133,7 @@ namespace RENBEMEX.Utilities
 				strMessageLength += "0";
 			}
 			strMessageLength += Convert.ToString(tempMessage.Length - 5);
-			// The header has five digits, so a longer body cannot be framed.
-			if (strMessageLength.Length > 5)
-				throw new ArgumentException("Message of " + strMessageLength + " bytes exceeds the 5-digit length header", "message");
+			CheckHeaderFits(strMessageLength);
 
 			System.Text.Encoding.ASCII.GetBytes(strMessageLength, 0, strMessageLength.Length, tempMessage, 0);
 
@@ -155,8 +151,7 @@ namespace RENBEMEX.Utilities
 				strMessageLength += "0";
 			}
 			strMessageLength += Convert.ToString(message.Length);
-			if (strMessageLength.Length > 5)
-				throw new ArgumentException("Message of " + strMessageLength + " bytes exceeds the 5-digit length header", "message");
+			CheckHeaderFits(strMessageLength);
 
 			byte[] newMessage = new byte[message.Length + 5];
 
@@ -631,6 +626,13 @@ namespace RENBEMEX.Utilities
             tempMessage = null;
             bytData = null;
             return arrRetValue;
+        }
+
+        // The header has five digits, so a longer body cannot be framed.
+        private static void CheckHeaderFits(string strMessageLength)
+        {
+            if (strMessageLength.Length > 5)
+                throw new ArgumentException("Message of " + strMessageLength + " bytes exceeds the 5-digit length header", "message");
         }
 
         private int GetMessageLength(byte[] message)
